@@ -27,8 +27,8 @@ namespace KNmExvacBD
         string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         /// <summary>
-        /// Client channel to the service. It is replaced on every reconnect, and Dispose closes
-        /// only the current one.
+        /// Client channel to the service. It is replaced on every reconnect, which aborts the
+        /// previous one, and Dispose closes the current one.
         /// </summary>
         private IAppServerWcf com;
 		private object g_data_in;
@@ -61,15 +61,16 @@ namespace KNmExvacBD
 
         /// <summary>
         /// Stores the connection values so InicializaServer can rebuild the channel with the same
-        /// settings. Calling this again replaces the channel without closing the previous one.
+        /// settings. Calling this again aborts the previous channel and replaces it.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
              
-            // The channel is used through IClientChannel in Dispose, so this proxy must implement
-            // that interface.
+            // The channel is used through IClientChannel here and in Dispose, so this proxy must
+            // implement that interface.
+            if (com != null) ((System.ServiceModel.IClientChannel)com).Abort();
             com = new ServiceWrapper<IAppServerWcf>(valueA, valueB).Channel;
         }
 
