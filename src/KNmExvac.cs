@@ -34,8 +34,8 @@ namespace KNmExvacBD
 		private object g_data_in;
 		private object g_data_out;
 		private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_endpointName;
+        private string g_remoteAddress;
      
  		public KNmExvac()
 		{
@@ -49,7 +49,7 @@ namespace KNmExvacBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_endpointName, g_remoteAddress);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 // The login reply code 1 is treated as failure and the server's error text becomes
@@ -65,8 +65,8 @@ namespace KNmExvacBD
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_endpointName = valueA;
+            g_remoteAddress = valueB;
              
             // The channel is used through IClientChannel here and in Dispose, so this proxy must
             // implement that interface.
