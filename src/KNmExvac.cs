@@ -137,8 +137,8 @@ namespace KNmExvacBD
             if (Params is DBNull) Params = "";
             object[] obj;
 
-            if ((Params is object[]) && !(Params is DBNull))
-                obj = (object[])(Params);
+            if (Params is object[])
+                obj = (object[])Params;
             else
             {
                 obj = new object[1];
@@ -186,7 +186,7 @@ namespace KNmExvacBD
             // This cast is outside the try, so a Data value that is neither DBNull nor object[]
             // raises InvalidCastException rather than a COMException.
             if (!(Data is DBNull))
-                obj = (object[])(Data);
+                obj = (object[])Data;
             else
             {
                 obj = new object[1];
@@ -335,10 +335,9 @@ namespace KNmExvacBD
                 // The input is stored before the cast and the call so that InicializaServer can
                 // replay this same login after a reconnect, even if this attempt fails.
                 g_data_in = p_data_in;
-                Object[] obj = (object[])p_data_in;
                 object[] _p_data_out;
                 
-                int result = com.ProgramLogin(obj, out _p_data_out, out p_txtError);
+                int result = com.ProgramLogin((object[])p_data_in, out _p_data_out, out p_txtError);
                 p_data_out = _p_data_out;
                 return result;
             }
@@ -469,12 +468,10 @@ namespace KNmExvacBD
         {
             try
             {
-                object[] pDataIN;
+                object[] obj2;
                 // The cast is inside the try, so a non-array input is reported as a COMException
                 // through the general catch.
-                pDataIN = (object[])pArrPrograma;
-                object[] obj2;
-                com.BuscarPathProgramaArreglo(pDataIN, pStParams, pStTipUsua, pStCodUsua, out obj2);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out obj2);
                 pDataOUT = obj2;
              }
              catch (FaultException err)
@@ -504,10 +501,7 @@ namespace KNmExvacBD
             try
             {
               
-                Object[] obj;
-                obj = (object[])pDataIN;
-                int returnvalue = com.GenerarRMT(obj);
-                 return returnvalue;
+                return com.GenerarRMT((object[])pDataIN);
             }
              catch (FaultException err)
              {
@@ -532,9 +526,7 @@ namespace KNmExvacBD
         {
             try
             {
-               Object[] obj;
-               obj = (object[])pDataIN;
-               com.AsignaEmpresa(obj);
+               com.AsignaEmpresa((object[])pDataIN);
              }
              catch (FaultException err)
              {
@@ -563,10 +555,8 @@ namespace KNmExvacBD
             try
             {
 
-                object[] obj;
                 object[] obj2;
-                obj = (object[])pDataIN;
-                int returnvalue = com.EjecutarSQL(obj, out obj2,out pStError);
+                int returnvalue = com.EjecutarSQL((object[])pDataIN, out obj2,out pStError);
                 pDataOUT = obj2;
                 return returnvalue;
             }
@@ -576,23 +566,17 @@ namespace KNmExvacBD
             }
             catch (CommunicationException)
             {
-                // The input is cast again because the locals of the try block are out of scope in
-                // this catch.
                 InicializaServer();
-                Object[] obj;
                 Object[] obj2;
-                obj = (object[])pDataIN;
-                int returnvalue2 = com.EjecutarSQL(obj, out obj2, out pStError);
+                int returnvalue2 = com.EjecutarSQL((object[])pDataIN, out obj2, out pStError);
                 pDataOUT = obj2;
                 return returnvalue2;
              }
              catch (TimeoutException)
              {
                 InicializaServer();
-                Object[] obj;
                 Object[] obj2;
-                obj = (object[])pDataIN;
-                int returnvalue2 = com.EjecutarSQL(obj, out obj2, out pStError);
+                int returnvalue2 = com.EjecutarSQL((object[])pDataIN, out obj2, out pStError);
                 pDataOUT = obj2;
                 return returnvalue2;
              }
