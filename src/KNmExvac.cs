@@ -135,20 +135,20 @@ namespace KNmExvacBD
             // A DBNull Params becomes "" and is then wrapped below as a one-element array {""}.
             // Any other non-array value is wrapped the same way, for example 5 becomes {5}.
             if (Params is DBNull) Params = "";
-            object[] obj;
+            object[] paramsArray;
 
             if (Params is object[])
-                obj = (object[])Params;
+                paramsArray = (object[])Params;
             else
             {
-                obj = new object[1];
-                obj[0] = Params;
+                paramsArray = new object[1];
+                paramsArray[0] = Params;
             }
 
          
             try
             {
-               result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref obj, ref OwnerData);
+               result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
                // Params is reset to "" after every successful call, so callers never receive
                // parameter values back through this argument.
                Params = "";
@@ -161,14 +161,14 @@ namespace KNmExvacBD
             catch (CommunicationException )
              {
                 InicializaServer();
-                result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref obj, ref OwnerData);
+                result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
                 Params = "";
                 return result;
              }
              catch (TimeoutException )
              {
                 InicializaServer();
-                result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref obj, ref OwnerData);
+                result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
                 Params = "";
                 return result;
              }
@@ -181,21 +181,21 @@ namespace KNmExvacBD
 		// ---Objeto que contiene los parámetros a ser procesados.
 		public object AS_DataRequest(string ProviderName, object Data)
 		{
-            object[] obj;
+            object[] dataArray;
 
             // This cast is outside the try, so a Data value that is neither DBNull nor object[]
             // raises InvalidCastException rather than a COMException.
             if (!(Data is DBNull))
-                obj = (object[])Data;
+                dataArray = (object[])Data;
             else
             {
-                obj = new object[1];
-                obj[0] = "";
+                dataArray = new object[1];
+                dataArray[0] = "";
             }
 
             try
             {
-                return com.AS_DataRequest(ProviderName, obj);
+                return com.AS_DataRequest(ProviderName, dataArray);
             }
             catch (FaultException err)
             {
@@ -204,7 +204,7 @@ namespace KNmExvacBD
             catch (CommunicationException )
             {
                 InicializaServer();
-                return com.AS_DataRequest(ProviderName, obj);
+                return com.AS_DataRequest(ProviderName, dataArray);
              }
              catch (TimeoutException e)
              {
@@ -368,24 +368,24 @@ namespace KNmExvacBD
 
         public int Generic(object pDataIN, out object pDataOUT)
         {
-            object[] obj;
+            object[] dataIn;
             // DBNull is sent as {""}. Any other input must already be object[]. The cast is
             // outside the try, so a wrong type surfaces as InvalidCastException.
             if (pDataIN is DBNull)
             {
-                obj = new object[1];
-                obj[0] = "";
+                dataIn = new object[1];
+                dataIn[0] = "";
             }
             else
             {
-                obj = (object[])pDataIN;
+                dataIn = (object[])pDataIN;
 
             }
             try
             {
-                Object[] obj2;
-                int returnvalue = com.Generic(obj, out obj2);
-                pDataOUT = obj2;
+                Object[] dataOut;
+                int returnvalue = com.Generic(dataIn, out dataOut);
+                pDataOUT = dataOut;
                 return returnvalue;
             }
             catch (FaultException err)
@@ -468,11 +468,11 @@ namespace KNmExvacBD
         {
             try
             {
-                object[] obj2;
+                object[] dataOut;
                 // The cast is inside the try, so a non-array input is reported as a COMException
                 // through the general catch.
-                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out obj2);
-                pDataOUT = obj2;
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out dataOut);
+                pDataOUT = dataOut;
              }
              catch (FaultException err)
              {
@@ -555,9 +555,9 @@ namespace KNmExvacBD
             try
             {
 
-                object[] obj2;
-                int returnvalue = com.EjecutarSQL((object[])pDataIN, out obj2,out pStError);
-                pDataOUT = obj2;
+                object[] dataOut;
+                int returnvalue = com.EjecutarSQL((object[])pDataIN, out dataOut,out pStError);
+                pDataOUT = dataOut;
                 return returnvalue;
             }
             catch (FaultException err)
@@ -567,17 +567,17 @@ namespace KNmExvacBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                Object[] obj2;
-                int returnvalue2 = com.EjecutarSQL((object[])pDataIN, out obj2, out pStError);
-                pDataOUT = obj2;
+                Object[] dataOut;
+                int returnvalue2 = com.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
+                pDataOUT = dataOut;
                 return returnvalue2;
              }
              catch (TimeoutException)
              {
                 InicializaServer();
-                Object[] obj2;
-                int returnvalue2 = com.EjecutarSQL((object[])pDataIN, out obj2, out pStError);
-                pDataOUT = obj2;
+                Object[] dataOut;
+                int returnvalue2 = com.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
+                pDataOUT = dataOut;
                 return returnvalue2;
              }
              catch (Exception Ex)
